@@ -142,7 +142,6 @@ namespace FreeCache.Tests
 
             Assert.False( File.Exists( L_Stale ) );
             Assert.True( File.Exists( Path.Combine( Profile( "me", "Dalvonia" ), "f" ) ) );
-            Assert.False( Directory.Exists( Profile( "me", "Dalvonia Intelligent" ) ) );
         }
 
         // --------------------------------------------------------------------

@@ -17,7 +17,7 @@ namespace FreeCache
             if ( !Directory.Exists( DirectoryPath ) )
                 return;
 
-            var L_Directory = new System.IO.DirectoryInfo( DirectoryPath );
+            var L_Directory = new DirectoryInfo( DirectoryPath );
 
             // Only top-level files are deleted here. Subfolders go whole in the next loop, and
             // each failure is ignored so the loop goes on.
@@ -93,10 +93,9 @@ namespace FreeCache
         #endregion
         private static void Main( string[] args )
         {
-            System.Threading.Thread L_Thread = System.Threading.Thread.CurrentThread;
             // Fixes this thread's culture so culture-sensitive operations give the same result
             // whatever the machine's locale.
-            L_Thread.CurrentCulture = System.Globalization.CultureInfo.InvariantCulture;
+            Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
 
             // With no switch, or an unknown one, the program does nothing.
             if ( args.Length == 0 )

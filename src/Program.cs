@@ -125,7 +125,7 @@ namespace FreeCache
                                 // Skips the drive when the combined path comes out equal to the
                                 // drive root, so the removal below can never target the whole
                                 // drive.
-                                if ( pseFolder.Equals( ( drv.RootDirectory.FullName ), StringComparison.OrdinalIgnoreCase ) )
+                                if ( pseFolder.Equals( drv.RootDirectory.FullName, StringComparison.OrdinalIgnoreCase ) )
                                     continue;
 
                                 if ( Directory.Exists( pseFolder ) )
@@ -155,7 +155,7 @@ namespace FreeCache
 
                                 // Skips the drive when the combined path equals the drive root, so
                                 // the root itself is never copied and then removed.
-                                if ( oldFolder.Equals( ( drv.RootDirectory.FullName ), StringComparison.OrdinalIgnoreCase ) )
+                                if ( oldFolder.Equals( drv.RootDirectory.FullName, StringComparison.OrdinalIgnoreCase ) )
                                     continue;
 
                                 if ( Directory.Exists( oldFolder ) )
@@ -245,7 +245,7 @@ namespace FreeCache
                                 // Skips the drive when the combined path equals the drive root, so
                                 // the loop below never empties top-level folders of the whole
                                 // drive.
-                                if ( pseFolder.Equals( ( drv.RootDirectory.FullName ), StringComparison.OrdinalIgnoreCase ) )
+                                if ( pseFolder.Equals( drv.RootDirectory.FullName, StringComparison.OrdinalIgnoreCase ) )
                                     continue;
 
                                 if ( Directory.Exists( pseFolder ) )

@@ -21,22 +21,22 @@ namespace FreeCache
 
             // Only top-level files are deleted here. Subfolders go whole in the next loop, and
             // each failure is ignored so the loop goes on.
-            foreach ( var Files in L_Directory.GetFiles() )
+            foreach ( var file in L_Directory.GetFiles() )
             {
                 try
                 {
-                    Files.Delete();
+                    file.Delete();
                 }
                 catch ( Exception )
                 {
                 }
             }
 
-            foreach ( var Folders in L_Directory.GetDirectories() )
+            foreach ( var folder in L_Directory.GetDirectories() )
             {
                 try
                 {
-                    Folders.Delete( true );
+                    folder.Delete( true );
                 }
                 catch ( Exception )
                 {
@@ -178,10 +178,10 @@ namespace FreeCache
                     }
                 case "-mvintappd":
                     {
-                        string appPath = Environment.GetFolderPath( Environment.SpecialFolder.UserProfile );
+                        string profilePath = Environment.GetFolderPath( Environment.SpecialFolder.UserProfile );
                         // Lists the parent of the current user's profile folder, so every profile
                         // folder beside it is visited, not only the current user's.
-                        string[] subdirectoryEntries = Directory.GetDirectories( appPath.Substring( 0, appPath.LastIndexOf( Path.DirectorySeparatorChar ) ) );
+                        string[] subdirectoryEntries = Directory.GetDirectories( profilePath.Substring( 0, profilePath.LastIndexOf( Path.DirectorySeparatorChar ) ) );
                         foreach ( string subdirectory in subdirectoryEntries )
                         {
                             // Each profile has its own try, so one failing profile does not stop
@@ -210,8 +210,8 @@ namespace FreeCache
                     }
                 case "-rmappd":
                     {
-                        string appPath = Environment.GetFolderPath( Environment.SpecialFolder.UserProfile );
-                        string[] subdirectoryEntries = Directory.GetDirectories( appPath.Substring( 0, appPath.LastIndexOf( Path.DirectorySeparatorChar ) ) );
+                        string profilePath = Environment.GetFolderPath( Environment.SpecialFolder.UserProfile );
+                        string[] subdirectoryEntries = Directory.GetDirectories( profilePath.Substring( 0, profilePath.LastIndexOf( Path.DirectorySeparatorChar ) ) );
                         foreach ( string subdirectory in subdirectoryEntries )
                         {
                             try
